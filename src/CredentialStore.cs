@@ -247,6 +247,7 @@ namespace ObriTro
 					xtw.WriteEndElement();
 					xtw.Flush();
 					fs.Close();
+					doesMatchFile = true;
 				}
 				catch(Exception e)
 				{
