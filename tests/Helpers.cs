@@ -58,13 +58,18 @@ namespace ObriTro.Tests
 			return contact;
 		}
 
+		public static Contact Add(Messenger contact, string account)
+		{
+			Contact added = contact.ContactList.GetContact(account);
+			contact.Nameserver.AddContactToList(added, MSNLists.ForwardList);
+			return added;
+		}
+
 		/// <summary>The contact adds the back end's account and opens a conversation with it.</summary>
 		public static Switchboard Open(Messenger contact, MSNManager manager)
 		{
-			Contact backend = contact.ContactList.GetContact(manager.getMessenger().Owner.Mail);
-			contact.Nameserver.AddContactToList(backend, MSNLists.ForwardList);
 			Conversation conversation = contact.CreateConversation();
-			conversation.Invite(backend);
+			conversation.Invite(Add(contact, manager.getMessenger().Owner.Mail));
 			return conversation.Switchboard;
 		}
 	}
