@@ -33,6 +33,8 @@ namespace ObriTro
 		{
 			convo = c;
 			convo.Switchboard.TextMessageReceived += new TextMessageReceivedEventHandler(Switchboard_TextMessageReceived);
+			convo.Switchboard.ContactLeft += new ContactChangedEventHandler(Switchboard_ContactLeft);
+			convo.Switchboard.SessionClosed += new EventHandler(Switchboard_SessionClosed);
 			handleTransferDelegate = d;	
 			updateViewerDelegate = e;
 			broadcastDelegate = f;
@@ -98,12 +100,12 @@ namespace ObriTro
 				}
 				else
 				{//assume revision	
-					// Any other form passes its second space-separated word on as the command. For
-					// example, "get 3" gives "3" and "GET REVISION 3" gives "REVISION".
+					// Any other form passes its second space-separated word on as the command, or the
+					// third after REVISION. For example, "get 3" and "GET REVISION 3" both give "3".
 					try
 					{
 						string[] tempString = e.Message.Text.Trim().ToUpper().Split(' ');
-						command = tempString[1];
+						command = tempString[tempString[1] == "REVISION" ? 2 : 1];
 						
 						
 					}

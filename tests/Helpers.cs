@@ -58,6 +58,23 @@ namespace ObriTro.Tests
 			return contact;
 		}
 
+		/// <summary>What the back end logs to the console while the action runs.</summary>
+		public static string Log(Action action)
+		{
+			TextWriter console = Console.Out;
+			StringWriter log = new StringWriter();
+			Console.SetOut(log);
+			try
+			{
+				action();
+			}
+			finally
+			{
+				Console.SetOut(console);
+			}
+			return log.ToString();
+		}
+
 		public static Contact Add(Messenger contact, string account)
 		{
 			Contact added = contact.ContactList.GetContact(account);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using ObriTro;
 using XihSolutions.DotMSN;
 using XihSolutions.DotMSN.DataTransfer;
@@ -21,21 +20,10 @@ namespace ObriTro.Tests
 			Assert.True(manager.getSignedIn());
 			Assert.True(manager.getMessenger().Owner.Online);
 
-			TextWriter console = Console.Out;
-			StringWriter log = new StringWriter();
-			Console.SetOut(log);
-			try
-			{
-				MSNManager wrongKey = new MSNManager(Helpers.Store("secret", "other key"), null, null, null, false);
-				wrongKey.connect();
-				Assert.False(wrongKey.getSignedIn());
-				Assert.False(wrongKey.getMessenger().Owner.Online);
-			}
-			finally
-			{
-				Console.SetOut(console);
-			}
-			Assert.Contains("Authentication failed", log.ToString());
+			MSNManager wrongKey = new MSNManager(Helpers.Store("secret", "other key"), null, null, null, false);
+			Assert.Contains("Authentication failed", Helpers.Log(wrongKey.connect));
+			Assert.False(wrongKey.getSignedIn());
+			Assert.False(wrongKey.getMessenger().Owner.Online);
 		}
 
 		[Fact]
