@@ -231,17 +231,12 @@ namespace ObriTro
 				xtw.WriteString(e.Sender.Name);
 				xtw.WriteEndElement();
 				xtw.WriteStartElement("date");
-				xtw.WriteString(System.DateTime.Now.ToString("yyyy.MM.dd hh:mm:ss"));
+				xtw.WriteString(System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss"));
 				xtw.WriteEndElement();
 				xtw.WriteStartElement("text");
 				xtw.WriteString(e.Message.Text);
 				xtw.WriteEndElement();
 				xtw.WriteEndElement();
-				
-				if(convo.Switchboard.Contacts.Count > 1)
-				{
-					xtw.WriteEndElement();
-				}
 				
 
 				xtw.Flush();

@@ -94,16 +94,21 @@ namespace ObriTro.Tests
 		{
 			Switchboard conversation = Converse(false, out Messenger contact, out MSNManager manager);
 			Send(conversation, "GET LATEST", "hello");
+			Conversation group = Helpers.SignInContact("other", new List<string>()).CreateConversation();
+			group.Invite(Helpers.Add(group.Messenger, manager.getMessenger().Owner.Mail));
+			group.Invite(contact.Owner);
+			Send(group.Switchboard, "hello both");
 			FileStream metadata = manager.getMetaData();
 			metadata.Seek(0, SeekOrigin.Begin);
 			XmlDocument transcript = new XmlDocument();
 			transcript.LoadXml("<transcript>" + new StreamReader(metadata).ReadToEnd() + "</transcript>");
 			XmlNodeList messages = transcript.DocumentElement.SelectNodes("message");
-			Assert.Equal(2, messages.Count);
+			Assert.Equal(3, messages.Count);
 			Assert.Equal(contact.Owner.Name, messages[1]["sender"].InnerText);
 			Assert.Equal(DateTime.Now.ToString("yyyy.MM.dd"), messages[1]["date"].InnerText.Substring(0, 10));
 			Assert.Equal("GET LATEST", messages[0]["text"].InnerText);
 			Assert.Equal("hello", messages[1]["text"].InnerText);
+			Assert.Equal("hello both", messages[2]["text"].InnerText);
 		}
 
 		[Fact]
