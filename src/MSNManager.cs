@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using XihSolutions.DotMSN;
 using System.Windows.Forms;
 using System.Threading;
@@ -23,7 +24,7 @@ namespace ObriTro
         private string revisionPath;
         private FileStream metaData;
         private int threadCount;
-        private Dictionary<String, ConversationHandler> conversations;
+        private ConcurrentDictionary<String, ConversationHandler> conversations;
         private bool signedIn;
         private bool fullVersion;
         
@@ -50,7 +51,7 @@ namespace ObriTro
             this.messenger.Nameserver.ContactAdded += new ListMutatedAddedEventHandler(Nameserver_ContactAdded);
             this.messenger.Nameserver.SynchronizationCompleted += new EventHandler(Nameserver_SynchronizationCompleted);
             this.messenger.Nameserver.ContactStatusChanged += new ContactStatusChangedEventHandler(Nameserver_ContactStatusChanged);            
-            this.conversations = new Dictionary<String, ConversationHandler>();
+            this.conversations = new ConcurrentDictionary<String, ConversationHandler>();
             this.metaData = new FileStream("metadata.txt", FileMode.OpenOrCreate, FileAccess.ReadWrite);
             this.metaData.Seek(0, SeekOrigin.End);
         }
@@ -152,12 +153,12 @@ namespace ObriTro
                 foreach (DictionaryEntry entry in e.Conversation.Switchboard.Contacts)
                 {
                     Contact c = (Contact)entry.Value;
-                    this.conversations.Add(c.Mail, ch);
+                    this.conversations[c.Mail] = ch;
                 }
                 Thread conversationThread = new Thread(ch.run);
                 conversationThread.Start();
                 conversationThread.IsBackground = true;
-                this.threadCount++;
+                Interlocked.Increment(ref this.threadCount);
                 Console.WriteLine("Thread Count: " + this.threadCount);
             }
         }
@@ -200,11 +201,11 @@ namespace ObriTro
                             Console.WriteLine("Sleeping");
                         }
                         ConversationHandler ch = new ConversationHandler(con, transferDelegate, upViewerDelegate, new sendMessageDelegate(broadcastMessage), this.statusDelegate, this.metaData, this.revisionPath, fullVersion);
-                        this.conversations.Add(c.Mail, ch);
+                        this.conversations[c.Mail] = ch;
                         Thread conversationThread = new Thread(ch.run);
                         conversationThread.Start();
                         conversationThread.IsBackground = true;
-                        this.threadCount++;
+                        Interlocked.Increment(ref this.threadCount);
                         Console.WriteLine("Thread Count: " + this.threadCount);
                     }
                 }

@@ -70,8 +70,9 @@ namespace ObriTro.Tests
 			Messenger contact = Helpers.SignInContact("contact", new List<string>());
 
 			Helpers.Open(contact, manager).SendTextMessage(new TextMessage("GET LATEST"));
+			Helpers.Open(contact, manager).SendTextMessage(new TextMessage("GET 2"));
 
-			Assert.Equal(new[] { contact.Owner.Mail + " LATEST" }, commands);
+			Assert.Equal(new[] { contact.Owner.Mail + " LATEST", contact.Owner.Mail + " 2" }, commands);
 		}
 
 		[Fact]
@@ -79,7 +80,9 @@ namespace ObriTro.Tests
 		{
 			MSNManager manager = Helpers.Start(null, null, null, false);
 			List<string> talking = new List<string>(), silent = new List<string>(), offline = new List<string>();
-			Helpers.Open(Helpers.SignInContact("talking", talking), manager);
+			Messenger talkingContact = Helpers.SignInContact("talking", talking);
+			// The contact answers the broadcast in a new conversation while it is still going out.
+			Helpers.Open(talkingContact, manager).TextMessageReceived += (board, e) => Helpers.Open(talkingContact, manager);
 			Messenger silentContact = Helpers.SignInContact("silent", silent);
 			Helpers.Add(silentContact, manager.getMessenger().Owner.Mail);
 			Messenger offlineContact = Helpers.SignInContact("offline", offline);
