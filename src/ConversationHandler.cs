@@ -25,20 +25,21 @@ namespace ObriTro
 		private string revisionPath;
 		private bool fullVersion;
 		/// <summary>
-		/// The delegates are invoked by reflection, so their parameters must match exactly: d takes
-		/// (sender, command string), e takes one string, f takes (text, sender mail) and g takes
+		/// The delegates are invoked by reflection, so their parameters must match exactly:
+		/// handleTransferDelegate takes (sender, command string), updateViewerDelegate takes one
+		/// string, broadcastDelegate takes (text, sender mail) and statusOverrideDelegate takes
 		/// (sender, bool). Any of them may be null and is then skipped.
 		/// </summary>
-		public ConversationHandler(Conversation c, Delegate d, Delegate e, Delegate f, Delegate g, FileStream metadata, string revisionPath, bool fullVersion)
+		public ConversationHandler(Conversation conversation, Delegate handleTransferDelegate, Delegate updateViewerDelegate, Delegate broadcastDelegate, Delegate statusOverrideDelegate, FileStream metadata, string revisionPath, bool fullVersion)
 		{
-			convo = c;
+			convo = conversation;
 			convo.Switchboard.TextMessageReceived += new TextMessageReceivedEventHandler(Switchboard_TextMessageReceived);
 			convo.Switchboard.ContactLeft += new ContactChangedEventHandler(Switchboard_ContactLeft);
 			convo.Switchboard.SessionClosed += new EventHandler(Switchboard_SessionClosed);
-			handleTransferDelegate = d;	
-			updateViewerDelegate = e;
-			broadcastDelegate = f;
-			statusOverrideDelegate = g;
+			this.handleTransferDelegate = handleTransferDelegate;	
+			this.updateViewerDelegate = updateViewerDelegate;
+			this.broadcastDelegate = broadcastDelegate;
+			this.statusOverrideDelegate = statusOverrideDelegate;
 			this.metadata = metadata;	
 			alive = true;
 			remoteAccount = "";
