@@ -105,8 +105,8 @@ namespace ObriTro
 					// third after REVISION. For example, "get 3" and "GET REVISION 3" both give "3".
 					try
 					{
-						string[] tempString = e.Message.Text.Trim().ToUpper().Split(' ');
-						command = tempString[tempString[1] == "REVISION" ? 2 : 1];
+						string[] words = e.Message.Text.Trim().ToUpper().Split(' ');
+						command = words[words[1] == "REVISION" ? 2 : 1];
 						
 						
 					}
@@ -191,9 +191,8 @@ namespace ObriTro
 				// Lists one line per file in revisionPath, using the part of the name before the
 				// first '-'. For example, "3-report.doc" lists "3", and a name with no '-' is
 				// listed whole.
-				foreach (FileInfo m in dir.GetFiles()){
-					string s = m.Name;
-					string vers = s.Split('-')[0];
+				foreach (FileInfo file in dir.GetFiles()){
+					string vers = file.Name.Split('-')[0];
 					sb.Append(vers+"\r\n");
 				}
 				if(updateViewerDelegate != null)
