@@ -19,7 +19,7 @@ namespace ObriTro
         public event EventHandler signedInEvent;
         private CredentialStore store;
         private Delegate transferDelegate;
-        private Delegate upViewerDelegate;
+        private Delegate updateViewerDelegate;
         private Delegate statusDelegate;
         private string revisionPath;
         private FileStream metaData;
@@ -35,7 +35,7 @@ namespace ObriTro
             this.messenger = new Messenger();
             this.store = store;
             this.transferDelegate = transferDelegate;
-            this.upViewerDelegate = updateViewerDelegate;
+            this.updateViewerDelegate = updateViewerDelegate;
             this.statusDelegate = statusDelegate;
             this.fullVersion = fullVersion;
             refreshCredentials();
@@ -149,7 +149,7 @@ namespace ObriTro
         {            
             if (e.Initiator == null)
             {
-                ConversationHandler ch = new ConversationHandler(e.Conversation, transferDelegate, upViewerDelegate, new sendMessageDelegate(broadcastMessage), this.statusDelegate, this.metaData, this.revisionPath, fullVersion);
+                ConversationHandler ch = new ConversationHandler(e.Conversation, transferDelegate, updateViewerDelegate, new sendMessageDelegate(broadcastMessage), this.statusDelegate, this.metaData, this.revisionPath, fullVersion);
                 foreach (DictionaryEntry entry in e.Conversation.Switchboard.Contacts)
                 {
                     Contact c = (Contact)entry.Value;
@@ -200,7 +200,7 @@ namespace ObriTro
                             Thread.Sleep(50);
                             Console.WriteLine("Sleeping");
                         }
-                        ConversationHandler ch = new ConversationHandler(con, transferDelegate, upViewerDelegate, new sendMessageDelegate(broadcastMessage), this.statusDelegate, this.metaData, this.revisionPath, fullVersion);
+                        ConversationHandler ch = new ConversationHandler(con, transferDelegate, updateViewerDelegate, new sendMessageDelegate(broadcastMessage), this.statusDelegate, this.metaData, this.revisionPath, fullVersion);
                         this.conversations[c.Mail] = ch;
                         Thread conversationThread = new Thread(ch.run);
                         conversationThread.Start();
