@@ -127,7 +127,7 @@ namespace ObriTro
 
         private void Nameserver_AuthenticationError(object sender, ExceptionEventArgs e)
         {
-            Console.WriteLine(e.Exception.Message.ToString());
+            Console.WriteLine(e.Exception.Message);
         }
 
         private void Nameserver_ServerErrorReceived(object sender, MSNErrorEventArgs e)
@@ -137,12 +137,12 @@ namespace ObriTro
 
         private void NameserverProcessor_ConnectionException(object sender, ExceptionEventArgs e)
         {
-            Console.WriteLine(e.Exception.Message.ToString());
+            Console.WriteLine(e.Exception.Message);
         }
 
         private void NameserverProcessor_ConnectingException(object sender, ExceptionEventArgs e)
         {
-            Console.WriteLine(e.Exception.Message.ToString());
+            Console.WriteLine(e.Exception.Message);
         }
 
         private void messenger_ConversationCreated(object sender, ConversationCreatedEventArgs e)
